@@ -1,0 +1,17 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using DAL.Workflow.ApplicationContext;
+
+#region
+
+#nullable disable
+
+#endregion
+
+namespace Migrations.Workflow.Migrations
+{
+    public partial class updateJobOfferRequest : Migration
+    {
+    }
+}

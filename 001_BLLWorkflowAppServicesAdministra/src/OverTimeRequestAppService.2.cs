@@ -1,15 +1,10 @@
 using BLL.Workflow._IAppServices;
 using BLL.Workflow._IAppServices.AdministrativeRequests;
 using DAL.Workflow._IUnitOfWork;
-using Hangfire;
 using Models.Workflow;
-using Models.Workflow._Jadwal.Dto;
 using Models.Workflow.AdministrativeRequests.Dto;
-using Models.Workflow.AdministrativeRequests.FillViewModels;
-using SharedKernel.Global.Extensions;
 using SharedKernel.Global.ViewModels;
 using SST.ExtensionMethods.Paging;
-using SST.ExtensionMethods.Types.Dates;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
@@ -31,7 +26,7 @@ namespace BLL.Workflow.AppServices.AdministrativeRequests
         {
             // The filter is built from paging.Element and applied to both the record-count and
             // numbered-page queries.
-            var filter = ConvertIEnumerableToExpressionFilter<OverTimeRequest, int>(paging.Element);
+            var filter = ConvertIEnumerableToExpressionFilter<OverTimeRequestGridDto, int>(paging.Element);
 
             // An empty or null sort column falls back to LastUpdateDate, so unsorted requests show
             // the most recently changed first.

@@ -189,7 +189,7 @@ namespace DAL.Workflow.Repositories
             requestQuery.AppendLine("isnull(Comment,'') Comment , AddBy, AddDate, DepartmentApproval as Approved1, HRApproval as Approved2, HRApprovalUserId, HRApprovalDate as Approved2Date, HRApprovalComment as Approved2Comment, ");
             requestQuery.AppendLine(" MainType, Status, CalcelLink, CancelRequestNumber, CurrentBalance, NewBalance, FromDateHijri, ToDateHijri, AddDateHijri, ");
             requestQuery.AppendLine(" HRApprovalDateHijri as Approved2DateHijri, ReplacementEmployeeCode, RequesStatus, TrackCode, StepNumber, SalaryAdvanceRequired, AirTicketRequired,  ");
-            requestQuery.AppendLine(" Canceled,UnitNumber,ShowVacationTime,MissionPlaceCode,PYear,Period,EffectDaysCount as DaysCount,SecurityUser.UserName as AddByUserName as AddBy");
+            requestQuery.AppendLine(" Canceled,UnitNumber,ShowVacationTime,MissionPlaceCode,PYear,Period,EffectDaysCount as DaysCount,SecurityUser.UserName as AddByUserName");
 
             requestQuery.AppendLine(" FROM dbo.WF_VacationRequest inner join SecurityUser on SecurityUser.SecurityUserCode=WF_VacationRequest.AddBy  ");
             // Picks requests that are department-approved, not yet HR-approved, not cancelled and
@@ -217,12 +217,29 @@ namespace DAL.Workflow.Repositories
                     {
                         if ((bool)item.ShowVacationTime)
                         {
+                            // The previous period: for period 1 it is period 12 of the year before.
                             var lastYear = item.Period == 1 ? item.PYear - 1 : item.PYear;
-                            var lastPeriod = (byte?)(item.Period - 1);
+                            var lastPeriod = (byte?)(item.Period == 1 ? 12 : item.Period - 1);
                             var closeValid = conn.Query<bool>("select * from  Closing  where PYear = @year and Period=@Period", new { year = lastYear, Period = lastPeriod }).Any();
+                            // Until the previous period is closed, the request is left for a later run.
+                            if (!closeValid) continue;
+                        }
+                        // As for permissions, WebLinkSerial (the workflow request id) keeps a rerun from inserting twice.
+                        if (conn.Query<int>("SELECT  Serial from dbo.Vacations where WebLinkSerial=@WebLinkSerial ", new { item.WebLinkSerial }).Count() == 0)
+                        {
+                            item.Serial = conn.Query<int>("SELECT  isnull(Max(Serial),0) from dbo.Vacations ").FirstOrDefault() + 1;
+                            item.MDT = DateTime.Now;
+                            var query2 = new StringBuilder();
+                            query2.AppendLine(" INSERT INTO dbo.Vacations (Serial, WebLinkSerial, EmployeeCode, VacationTypeId, FromDate, ToDate, FromDateHijri, ToDateHijri, DaysCount, Comment, ");
+                            query2.AppendLine("  MainType, Status, Approved1, Approved2, Approved2Date, Approved2Comment, CurrentBalance, NewBalance, PYear, Period, AddByUserName, MDT) ");
+                            query2.AppendLine(" VALUES (@Serial, @WebLinkSerial, @EmployeeCode, @VacationTypeId, @FromDate, @ToDate, @FromDateHijri, @ToDateHijri, @DaysCount, @Comment, ");
+                            query2.AppendLine("  @MainType, @Status, @Approved1, @Approved2, @Approved2Date, @Approved2Comment, @CurrentBalance, @NewBalance, @PYear, @Period, @AddByUserName, @MDT) ");
+                            conn.Execute(query2.ToString(), item);
                         }
                     }
+                    scope.Complete();
                 }
+                DapperDataLayer.Execute(branchConnectionString, "update  WF_VacationRequest set  IsSynced =1 where VacationRequestId=@WebLinkSerial", new { item.WebLinkSerial });
             }
         }
 

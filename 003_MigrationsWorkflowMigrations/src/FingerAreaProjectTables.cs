@@ -8,5 +8,12 @@ namespace Migrations.Workflow.Migrations
     [Migration("20250422113209_FingerAreaProjectTables")]
     public partial class FingerAreaProjectTables : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -13,5 +13,12 @@ namespace Migrations.Workflow.Migrations
 {
     public partial class updateJobOfferRequest : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

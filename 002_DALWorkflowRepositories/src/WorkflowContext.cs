@@ -1,12 +1,10 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Diagnostics;
 using Models.Workflow;
 
 namespace DAL.Workflow.ApplicationContext
 {
     /// <summary>
-    /// The workflow (branch) database. Its tables come from Workflow.sql; the migrations add none,
-    /// so the model is knowingly ahead of them.
+    /// The workflow (branch) database. Its tables come from Workflow.sql; the migrations add none.
     /// </summary>
     public class WorkflowContext : DbContext
     {
@@ -15,11 +13,6 @@ namespace DAL.Workflow.ApplicationContext
         }
 
         public DbSet<OverTimeRequest> OverTimeRequests { get; set; }
-
-        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-        {
-            optionsBuilder.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
-        }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

@@ -132,23 +132,13 @@ namespace Stubs.SqlServer
             var header = new byte[8];
             do
             {
-                if (!ReadExactly(header)) return null;
+                if (_stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length) return null;
                 type = header[0];
                 var body = new byte[((header[2] << 8) | header[3]) - 8];
-                if (!ReadExactly(body)) return null;
+                _stream.ReadExactly(body);
                 message.Write(body);
             } while ((header[1] & 0x01) == 0);
             return message.ToArray();
-        }
-
-        private bool ReadExactly(byte[] buffer)
-        {
-            for (int read = 0, n; read < buffer.Length; read += n)
-            {
-                n = _stream.Read(buffer, read, buffer.Length - read);
-                if (n == 0) return false;
-            }
-            return true;
         }
 
         private void Send(TokenWriter tokens)

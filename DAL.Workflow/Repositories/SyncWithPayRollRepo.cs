@@ -108,8 +108,7 @@ namespace DAL.Workflow.Repositories
                             // The next serial is the current maximum plus one, read inside the
                             // transaction scope. For example, a maximum of 41 gives 42, and an
                             // empty table gives 0 + 1 = 1.
-                            var serail = con.Query<int>("SELECT  isnull(Max(MySerial),0) from dbo.TimePermissions ").FirstOrDefault();
-                            item.MySerial = serail + 1;
+                            item.MySerial = con.Query<int>("SELECT  isnull(Max(MySerial),0) from dbo.TimePermissions ").FirstOrDefault() + 1;
                             item.MDT = DateTime.Now;
                             StringBuilder query2 = new StringBuilder();
                             query2.AppendLine(" INSERT INTO dbo.TimePermissions ");
@@ -388,8 +387,7 @@ namespace DAL.Workflow.Repositories
                         // history records the old values. Moving the update above this read would
                         // store the new contract as the "old" one.
                         var oldEmployee = con.Query<ContractDataModel>("SELECT EmployeeCode,ContractCode,ContractDate ContractFromDateOld,ContractExpireDate ContractToDateOld FROM dbo.Employees  where  EmployeeCode=@EmployeeCode  ", new { EmployeeCode = item.EmployeeCode }).FirstOrDefault();
-                        var serail = con.Query<int>("SELECT  isnull(Max(Serial),0) from dbo.ContractsRenewal ").FirstOrDefault();
-                        oldEmployee.Serial = serail + 1;
+                        oldEmployee.Serial = con.Query<int>("SELECT  isnull(Max(Serial),0) from dbo.ContractsRenewal ").FirstOrDefault() + 1;
                         oldEmployee.ContractCodeNew = item.ContractCode;
                         oldEmployee.ContractDateNew = item.ContractFromDate;
                         oldEmployee.ContractExpireDateNew = item.ContractToDate;
@@ -469,14 +467,14 @@ namespace DAL.Workflow.Repositories
                         // request date.
                         if (con.Query<int>(" SELECT  EmployeeCode from dbo.Promotions where [EmployeeCode]=@EmployeeCode and PromotionDate=@PromotionDate ", new { EmployeeCode = item.EmployeeCode, PromotionDate = item.RequestDate }).Count() == 0)
                         {
-                            var serail = con.Query<int>("SELECT  isnull(max(Serial),0) from dbo.Promotions ").FirstOrDefault() + 1;
+                            var serial = con.Query<int>("SELECT  isnull(max(Serial),0) from dbo.Promotions ").FirstOrDefault() + 1;
                             var query2 = new StringBuilder();
                             query2.AppendLine("  INSERT INTO dbo.Promotions  (Serial,EmployeeCode,PromotionDate,OldSection,OldPosition,NewSection,NewPosition,");
                             query2.AppendLine("  Closed,PromotionDateHijri,MDT,OldCostCenter,OldGeneralTypeCode,NewCostCenter,NewGeneralTypeCode,");
                             query2.AppendLine("  NewLocation,OldLocation,NewLevel,OldLevel,PromotionReasonCode )  ");
                             // The serial is computed in C# and formatted into the statement. All
                             // other values go in as parameters taken from the model.
-                            query2.AppendLine(string.Format(" VALUES({0},@EmployeeCode,@RequestDate,@OldSectionCode,@OldPositionCode,@NewSectionCode,@NewPositionCode", serail));
+                            query2.AppendLine(string.Format(" VALUES({0},@EmployeeCode,@RequestDate,@OldSectionCode,@OldPositionCode,@NewSectionCode,@NewPositionCode", serial));
                             // Closed is written as 0 and MDT as the server time. The old cost
                             // center comes from WF_TransferRequest.CostCenter, and TransferType is
                             // stored as the promotion reason.
@@ -536,12 +534,12 @@ namespace DAL.Workflow.Repositories
                         // employee has one with identical start and end dates.
                         if (con.Query<int>(" SELECT  Serial from dbo.EmployeesSubContracts where [EmployeeCode]=@EmployeeCode and SubContractDate=@ContractStartDate and SubContractExpireDate =@ContractEndDate ", new { EmployeeCode = item.EmployeeCode, ContractStartDate = item.ContractStartDate, ContractEndDate = item.ContractEndDate }).Count() == 0)
                         {
-                            var serail = con.Query<int>("SELECT  isnull(max(Serial),0) from dbo.EmployeesSubContracts ").FirstOrDefault() + 1;
+                            var serial = con.Query<int>("SELECT  isnull(max(Serial),0) from dbo.EmployeesSubContracts ").FirstOrDefault() + 1;
                             var query2 = new StringBuilder();
                             query2.AppendLine(" INSERT INTO dbo.EmployeesSubContracts  (Serial,EmployeeCode ,SubContractCode,SubContractDate,SubContractExpireDate ");
                             query2.AppendLine("  ,AssignmentTitle,RecordAddBy,RecordAddDate,MDT,BandCode,CurrencyCode,SalaryPayWayCode");
                             query2.AppendLine(" ,Amount,SectionCode,CostCenter,Closed,SubContractPositionCode )  ");
-                            query2.AppendLine(string.Format(" VALUES({0},@EmployeeCode,@SubContractCode,@ContractStartDate,@ContractEndDate", serail));
+                            query2.AppendLine(string.Format(" VALUES({0},@EmployeeCode,@SubContractCode,@ContractStartDate,@ContractEndDate", serial));
                             // The request notes become the assignment title, and RecordAddBy is
                             // the fixed text 'WEB Request'. Closed is written as 0.
                             query2.AppendLine(" ,@Notes,'WEB Request',@CreationDate,@MDT,@BandCode,@CurrencyCode,@SalaryPayWayCode");
@@ -620,8 +618,7 @@ namespace DAL.Workflow.Repositories
                             // The amount is rounded to three decimals before insert, e.g.
                             // 1234.56789 becomes 1234.568.
                             item.LoanAmount = Math.Round(item.LoanAmount.GetValueOrDefault(), 3);
-                            var serail = con.Query<int>("SELECT  isnull(Max(Serial),0) from dbo.LoansRequests ").FirstOrDefault();
-                            item.Serial = serail + 1;
+                            item.Serial = con.Query<int>("SELECT  isnull(Max(Serial),0) from dbo.LoansRequests ").FirstOrDefault() + 1;
                             var query2 = new StringBuilder();
                             query2.AppendLine(" INSERT INTO dbo.LoansRequests  (Serial,EmployeeCode,RequestDate,RequestDateHijri,RequestReason ");
                             query2.AppendLine(" ,LoanAmount,NumberOfInstallments,RequestStatusCode,StepNumber,TrackCode,RecordAddBy,RecordAddDate,RecordLastChangeBy");
@@ -807,7 +804,7 @@ namespace DAL.Workflow.Repositories
                     else
                     {
                         // Otherwise the budget is set back to the value held in history.
-                        var previoussBudget = con.Query<int>("Select Budget from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode", budgetKey).FirstOrDefault();
+                        var previousBudget = con.Query<int>("Select Budget from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode", budgetKey).FirstOrDefault();
 
                         StringBuilder query2 = new StringBuilder();
                         query2 = query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
@@ -815,7 +812,7 @@ namespace DAL.Workflow.Repositories
                         query2 = query2.AppendLine(" ,[MDT]= GETDATE()");
                         query2 = query2.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode ");
 
-                        con.Execute(query2.ToString(), new { master.PYear, master.Period, master.SectionCode, row.PositionCode, Budget = previoussBudget });
+                        con.Execute(query2.ToString(), new { master.PYear, master.Period, master.SectionCode, row.PositionCode, Budget = previousBudget });
 
 
                     }

@@ -75,7 +75,7 @@ namespace DAL.Workflow.Repositories
                 ChangeDate = s.ChangeDate,
                 AddDate=s.AddDate,
                 Reason=s.Reason.Replace("'", "`"),
-                InsteadOfTimeSignCode = (byte?)(s.InsteadTimeSignCode),
+                InsteadOfTimeSignCode = (byte?)s.InsteadTimeSignCode,
                 PartCode = s.PartShiftNo
             }).ToList();
 
@@ -391,7 +391,7 @@ namespace DAL.Workflow.Repositories
                         oldEmployee.ContractCodeNew = item.ContractCode;
                         oldEmployee.ContractDateNew = item.ContractFromDate;
                         oldEmployee.ContractExpireDateNew = item.ContractToDate;
-                        oldEmployee.DocumentationDone = transferValidation ? true : false;
+                        oldEmployee.DocumentationDone = transferValidation;
                         var query2 = new StringBuilder();
                         query2.AppendLine("INSERT INTO dbo.ContractsRenewal");
                         query2.AppendLine("    (Serial, EmployeeCode, ContractCodeOld, ContractDateOld, ContractExpireDateOld,");
@@ -588,20 +588,20 @@ namespace DAL.Workflow.Repositories
             var loanRequests = socialCareRequests.Select(s => new LoanRequestModel
             {
                 EmployeeCode = s.EmployeeCode,
-                RequestDate = new DateTime?(s.RequestDate),
-                TrackCode = new int?(s.TrackCode),
-                RequestStatusCode = new int?(2),
+                RequestDate = s.RequestDate,
+                TrackCode = s.TrackCode,
+                RequestStatusCode = 2,
                 RequestDateHijri = s.RequestDateHijri,
-                LoanAmount = new double?(s.LoanAmount),
-                NumberOfInstallments = new double?((double)s.NumberOfInstallments),
-                RecordChangeDate = new DateTime?(s.CreationDate),
-                RecordAddDate = new DateTime?(s.RequestDate),
+                LoanAmount = s.LoanAmount,
+                NumberOfInstallments = s.NumberOfInstallments,
+                RecordChangeDate = s.CreationDate,
+                RecordAddDate = s.RequestDate,
                 RequestReason = s.RequestReason,
-                WebLinkSerial = new int?(s.MasterRequestCode),
-                BandCode = new int?(s.LoanBandCode),
+                WebLinkSerial = s.MasterRequestCode,
+                BandCode = s.LoanBandCode,
                 CalculateNumber = s.CalculateNumber,
-                SocialCareTypeCode = new int?(s.SocialCareTypeCode),
-                LevelCode = new int?((int)s.LevelCode)
+                SocialCareTypeCode = s.SocialCareTypeCode,
+                LevelCode = (int)s.LevelCode
             }).ToList();
             foreach (var item in loanRequests)
             {
@@ -744,9 +744,8 @@ namespace DAL.Workflow.Repositories
 
                         StringBuilder query = new StringBuilder();
 
-                        query =
-                           query.AppendLine("INSERT INTO [dbo].[BudgetAll]  ([PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],[MDT])");
-                        query = query.AppendLine(" VALUES (@PYear,@Period,@SectionCode,@PositionCode,@Budget ,GETDATE())");
+                        query.AppendLine("INSERT INTO [dbo].[BudgetAll]  ([PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],[MDT])");
+                        query.AppendLine(" VALUES (@PYear,@Period,@SectionCode,@PositionCode,@Budget ,GETDATE())");
 
                         con.Execute(query.ToString(), new { master.PYear, master.Period, master.SectionCode, row.PositionCode, row.Budget });
                     }
@@ -756,17 +755,17 @@ namespace DAL.Workflow.Repositories
                         // it is overwritten. That order lets a later cancel restore the previous
                         // budget.
                         StringBuilder query = new StringBuilder();
-                        query = query.AppendLine("INSERT INTO [dbo].[BudgetHistory]  ([PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],[MDT])");
-                        query = query.AppendLine(" SELECT [PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],GETDATE() FROM BudgetAll");
-                        query = query.AppendLine(" where BudgetAll.[PYear] =@PYear and BudgetAll.[Period]=@Period and BudgetAll.[SectionCode]=@SectionCode and BudgetAll.[PositionCode]=@PositionCode ");
+                        query.AppendLine("INSERT INTO [dbo].[BudgetHistory]  ([PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],[MDT])");
+                        query.AppendLine(" SELECT [PYear] ,[Period] ,[SectionCode],[PositionCode],[Budget],GETDATE() FROM BudgetAll");
+                        query.AppendLine(" where BudgetAll.[PYear] =@PYear and BudgetAll.[Period]=@Period and BudgetAll.[SectionCode]=@SectionCode and BudgetAll.[PositionCode]=@PositionCode ");
 
                         con.Execute(query.ToString(), budgetKey);
 
                         StringBuilder query2 = new StringBuilder();
-                        query2 = query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
-                        query2 = query2.AppendLine(" [Budget]=@Budget");
-                        query2 = query2.AppendLine(" ,[MDT]= GETDATE()");
-                        query2 = query2.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode ");
+                        query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
+                        query2.AppendLine(" [Budget]=@Budget");
+                        query2.AppendLine(" ,[MDT]= GETDATE()");
+                        query2.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode ");
 
                         con.Execute(query2.ToString(), new { master.PYear, master.Period, master.SectionCode, row.PositionCode, row.Budget });
                     }
@@ -797,8 +796,8 @@ namespace DAL.Workflow.Repositories
                     if (con.Query<int>("Select count(*) from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode", budgetKey).FirstOrDefault() == 0)
                     {
                         StringBuilder query = new StringBuilder();
-                        query = query.AppendLine(" delete [dbo].[BudgetAll]  ");
-                        query = query.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode");
+                        query.AppendLine(" delete [dbo].[BudgetAll]  ");
+                        query.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode");
                         con.Execute(query.ToString(), budgetKey);
                     }
                     else
@@ -807,10 +806,10 @@ namespace DAL.Workflow.Repositories
                         var previousBudget = con.Query<int>("Select Budget from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode", budgetKey).FirstOrDefault();
 
                         StringBuilder query2 = new StringBuilder();
-                        query2 = query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
-                        query2 = query2.AppendLine(" [Budget]=@Budget");
-                        query2 = query2.AppendLine(" ,[MDT]= GETDATE()");
-                        query2 = query2.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode ");
+                        query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
+                        query2.AppendLine(" [Budget]=@Budget");
+                        query2.AppendLine(" ,[MDT]= GETDATE()");
+                        query2.AppendLine(" where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode ");
 
                         con.Execute(query2.ToString(), new { master.PYear, master.Period, master.SectionCode, row.PositionCode, Budget = previousBudget });
 

@@ -21,7 +21,7 @@ namespace DAL.Workflow.Repositories
         {
             //WF_PermissionRequest
             //TO sync add new and cancel type
-            if (mainType == 1)
+            if (mainType == (int)ApproveRequestType.CancelRequest)
             {
                 SyncCancelPermissionRequestWithPayRoll(branchConnectionString, payrollConnectionString, permissionNeedApprove, permissionRequestId);
                 return;
@@ -209,7 +209,7 @@ namespace DAL.Workflow.Repositories
             {
                 // Cancel requests (MainType 1) get a fixed comment. Other requests keep their
                 // comment, with single quotes changed to backticks.
-                item.Comment=item.MainType == 1 ? "Cancel Request" : item.Comment.Replace("'", "`");
+                item.Comment=item.MainType == (int)ApproveRequestType.CancelRequest ? "Cancel Request" : item.Comment.Replace("'", "`");
                 using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required))
                 {
                     using (SqlConnection conn = new SqlConnection(payrollConnectionString))

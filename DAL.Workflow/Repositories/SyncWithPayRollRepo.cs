@@ -1,9 +1,12 @@
 using DAL.Workflow.ApplicationContext;
+using DAL.Workflow.Entities;
+using DAL.Workflow.Entities.RecruitRequests;
 using DAL.Workflow.IRepositories;
 using DAL.Workflow.Models;
 using Dapper;
 using System.Data.SqlClient;
 using DALTATO.Dapper;
+using SharedKernel.Global.Helper;
 using SharedKernel.Workflow;
 using System;
 using System.Collections.Generic;
@@ -15,7 +18,7 @@ namespace DAL.Workflow.Repositories
 {
     public class SyncWithPayRollRepo : ISyncWithPayRollRepo, IDisposable
     {
-        private DAL.Workflow.ApplicationContext.WorkflowContext _context;
+        private WorkflowContext _context;
 
         public void SyncPermissionRequestWithPayRoll(string branchConnectionString, string payrollConnectionString, int mainType, bool permissionNeedApprove, long permissionRequestId)
         {
@@ -378,9 +381,9 @@ namespace DAL.Workflow.Repositories
                         // Hijri dates are computed only for dates that are present. A missing
                         // Gregorian date leaves its Hijri field null in the employee update.
                         if (item.ContractFromDate.HasValue)
-                            item.ContractFromDateHijri = SharedKernel.Global.Helper.DateUtilities.ConvertDateToHijri(item.ContractFromDate.GetValueOrDefault());
+                            item.ContractFromDateHijri = DateUtilities.ConvertDateToHijri(item.ContractFromDate.GetValueOrDefault());
                         if (item.ContractToDate.HasValue)
-                            item.ContractToDateHijri = SharedKernel.Global.Helper.DateUtilities.ConvertDateToHijri(item.ContractToDate.GetValueOrDefault());
+                            item.ContractToDateHijri = DateUtilities.ConvertDateToHijri(item.ContractToDate.GetValueOrDefault());
                         item.MDT = DateTime.Now;
 
                         // The current contract is read before Employees is updated, so the renewal
@@ -726,8 +729,8 @@ namespace DAL.Workflow.Repositories
         /// </summary>
         private void SaveBudgetRequest(long requestId, string connectionString, string payrollConnectionString)
         {
-            var master = DapperDataLayer.Query<DAL.Workflow.Entities.RecruitRequests.WF_ManpowerBudgetRequest>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequest]  where [MasterRequestCode] ={0} ", requestId), null).FirstOrDefault();
-            var details = DapperDataLayer.Query<DAL.Workflow.Entities.RecruitRequests.WF_ManpowerBudgetRequestDetails>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequestDetails]  where [MasterRequestCode] ={0} ", requestId), null).ToList();
+            var master = DapperDataLayer.Query<WF_ManpowerBudgetRequest>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequest]  where [MasterRequestCode] ={0} ", requestId), null).FirstOrDefault();
+            var details = DapperDataLayer.Query<WF_ManpowerBudgetRequestDetails>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequestDetails]  where [MasterRequestCode] ={0} ", requestId), null).ToList();
 
             // A missing master row leaves master null. With any detail rows present, reading its
             // fields then throws, and the caller swallows the exception.
@@ -781,9 +784,9 @@ namespace DAL.Workflow.Repositories
         /// </summary>
         private void CancelBudgetRequest(long requestId, string connectionString, string payrollConnectionString)
         {
-            var cancelMaster = DapperDataLayer.Query<DAL.Workflow.Entities.WfMasterRequest>(connectionString, string.Format("Select * from [WF_MasterRequests]  where [MasterRequestCode] ={0} ", requestId), null).FirstOrDefault();
-            var master = DapperDataLayer.Query<DAL.Workflow.Entities.RecruitRequests.WF_ManpowerBudgetRequest>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequest]  where [MasterRequestCode] ={0} ", cancelMaster.CancelRequestNumber), null).FirstOrDefault();
-            var details = DapperDataLayer.Query<DAL.Workflow.Entities.RecruitRequests.WF_ManpowerBudgetRequestDetails>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequestDetails]  where [MasterRequestCode] ={0} ", cancelMaster.CancelRequestNumber), null).ToList();
+            var cancelMaster = DapperDataLayer.Query<WfMasterRequest>(connectionString, string.Format("Select * from [WF_MasterRequests]  where [MasterRequestCode] ={0} ", requestId), null).FirstOrDefault();
+            var master = DapperDataLayer.Query<WF_ManpowerBudgetRequest>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequest]  where [MasterRequestCode] ={0} ", cancelMaster.CancelRequestNumber), null).FirstOrDefault();
+            var details = DapperDataLayer.Query<WF_ManpowerBudgetRequestDetails>(connectionString, string.Format("Select * from [WF_ManpowerBudgetRequestDetails]  where [MasterRequestCode] ={0} ", cancelMaster.CancelRequestNumber), null).ToList();
 
             foreach (var row in details)
             {

@@ -1,3 +1,4 @@
+using BLL.Workflow._IAppServices;
 using BLL.Workflow._IAppServices.AdministrativeRequests;
 using DAL.Workflow;
 using DAL.Workflow._IUnitOfWork;
@@ -12,7 +13,7 @@ namespace BLL.Workflow.AppServices.AdministrativeRequests
     /// <summary>
     /// صلاحية حجز طلبات عمل ساعات إضافية
     /// </summary>
-    public partial class OverTimeRequestAppService : BLL.Workflow.WFCommonRequestFunctions, IOverTimeRequestAppService, BLL.Workflow._IAppServices.ILogData, BLL.Workflow._IAppServices.ISendMailData
+    public partial class OverTimeRequestAppService : WFCommonRequestFunctions, IOverTimeRequestAppService, ILogData, ISendMailData
     {
         #region الخدمات الاساسية
         public OverTimeRequestAppService(IUnitOfWork unitOfWork) : base(unitOfWork)

@@ -3,11 +3,7 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using DAL.Workflow.ApplicationContext;
 
-#region
-
 #nullable disable
-
-#endregion
 
 namespace Migrations.Workflow.Migrations
 {

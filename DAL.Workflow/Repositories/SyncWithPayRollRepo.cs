@@ -85,7 +85,7 @@ namespace DAL.Workflow.Repositories
 
             foreach (var item in timePermissions)
             {
-                int row = 0, row2 = 0;
+                int row = 0, existingRows = 0;
                 using (var tran = new TransactionScope(TransactionScopeOption.Required))
                 {
                     using (var con = new SqlConnection(payrollConnectionString))
@@ -93,8 +93,8 @@ namespace DAL.Workflow.Repositories
                         // The existence check keys on WebLinkSerial, which holds the workflow
                         // PermissionRequestId. This check is what makes rerunning the sync for the
                         // same request a no-op.
-                        row2 = con.Query<int>("SELECT  MySerial from dbo.TimePermissions where WebLinkSerial=@WebLinkSerial ", new { WebLinkSerial = item.WebLinkSerial }).Count();
-                        if (row2 == 0)
+                        existingRows = con.Query<int>("SELECT  MySerial from dbo.TimePermissions where WebLinkSerial=@WebLinkSerial ", new { WebLinkSerial = item.WebLinkSerial }).Count();
+                        if (existingRows == 0)
                         {
                             // When permissions need no approval, HR approval is filled in here,
                             // only for rows being inserted. A row that already exists in payroll
@@ -130,14 +130,14 @@ namespace DAL.Workflow.Repositories
                     // If nothing was inserted and no payroll row existed before, Complete is
                     // skipped, so the scope rolls back. The loop then moves on without setting
                     // IsSynced, and the request is picked up again on the next run. If the row
-                    // already existed (row2 > 0), the scope completes and the request is marked
+                    // already existed (existingRows > 0), the scope completes and the request is marked
                     // synced.
-                    if (row == 0 && row2 == 0) continue;
+                    if (row == 0 && existingRows == 0) continue;
                     tran.Complete();
                 }
                 // The synced flag is set on the branch database after the payroll transaction has
                 // committed. If this update fails, the payroll row stays in place. On the next run
-                // the existence check finds it (row2 > 0), so only the flag is set and nothing is
+                // the existence check finds it (existingRows > 0), so only the flag is set and nothing is
                 // inserted twice.
                 DapperDataLayer.Execute(branchConnectionString, string.Format("update  WF_PermissionRequest set  IsSynced =1 where PermissionRequestId={0}", item.WebLinkSerial));
             }

@@ -17,8 +17,8 @@ namespace Workflow.Tests
         private bool Synced(int masterRequestCode) => Scalar<bool>(Workflow, $"select IsSynced from WF_MasterRequests where MasterRequestCode={masterRequestCode}");
 
         private void Permission(int id, int mainType, int departmentApproval, int cancels = 0) =>
-            Run(Workflow, "insert into WF_PermissionRequest (PermissionRequestId, EmployeeId, DepartmentApproval, HRApproval, MainType, CancelRequestNumber, Reason, PermissionsDate, TimeFrom, TimeTo, TotalMinutes, CurrentBalance) " +
-                $"values ({id}, 10, {departmentApproval}, 0, {mainType}, {cancels}, 'doctor''s visit', '2026-01-05 00:00:00.000', '08:30:00', '10:00:00', 90, 12.5)");
+            Run(Workflow, "insert into WF_PermissionRequest (PermissionRequestId, EmployeeId, DepartmentApproval, HRApproval, MainType, CancelRequestNumber, Reason, PermissionsDate, TimeFrom, TimeTo, TotalMinutes, CurrentBalance, EquivalentDate) " +
+                $"values ({id}, 10, {departmentApproval}, 0, {mainType}, {cancels}, 'doctor''s visit', '2026-01-05 00:00:00.000', '08:30:00', '10:00:00', 90, 12.5, '2026-01-10 00:00:00.000')");
 
         [Fact]
         public void PermissionIsAddedOnceAndRemovedByItsCancelRequest()
@@ -28,7 +28,7 @@ namespace Workflow.Tests
             Sync(LUPRequestTypes.Permission, ApproveRequestType.Request);
             Run(Workflow, "update WF_PermissionRequest set IsSynced = 0");
             Sync(LUPRequestTypes.Permission, ApproveRequestType.Request, 5);
-            Assert.Equal("08:30 10:00 doctor`s visit 0 1", Scalar<string>(Payroll, "select TimeFrom || ' ' || TimeTo || ' ' || Reason || ' ' || Approved2 || ' ' || MySerial from TimePermissions where WebLinkSerial=5"));
+            Assert.Equal("08:30 10:00 doctor`s visit 0 1 2026-01-10 00:00:00.000", Scalar<string>(Payroll, "select TimeFrom || ' ' || TimeTo || ' ' || Reason || ' ' || Approved2 || ' ' || MySerial || ' ' || EquivalentDate from TimePermissions where WebLinkSerial=5"));
             Assert.Equal(1, Scalar<int>(Payroll, "select count(*) from TimePermissions"));
             Assert.True(Scalar<bool>(Workflow, "select IsSynced from WF_PermissionRequest where PermissionRequestId=5"));
 

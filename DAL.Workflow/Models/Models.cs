@@ -25,6 +25,7 @@ namespace DAL.Workflow.Models
         public int? ComeLateOrOutEarly { get; set; }
         public int? TimePermissionCode { get; set; }
         public bool? Closed { get; set; }
+        public DateTime? EquivalentDate { get; set; }
         public decimal? CurrentBalance { get; set; }
         public decimal? NewBalance { get; set; }
         public string PermissionsDateHijri { get; set; }

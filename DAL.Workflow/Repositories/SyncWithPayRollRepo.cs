@@ -71,6 +71,7 @@ namespace DAL.Workflow.Repositories
                 Approved2Comment = s.HRApprovalComment,
                 Approved2Date = s.HRApprovalDate,
                 Closed = s.Closed,
+                EquivalentDate = s.EquivalentDate,
                 ComeLateOrOutEarly = s.ComeLateOrOutEarly,
                 TimePermissionCode = s.TimePermissionCode,
                 Period = s.Period,

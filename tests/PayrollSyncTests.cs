@@ -131,6 +131,15 @@ namespace Workflow.Tests
 
             Sync(LUPRequestTypes.Budgeting, ApproveRequestType.CancelRequest, 2);
             Assert.Equal("1:5", Scalar<string>(Payroll, "select group_concat(PositionCode || ':' || Budget, ' ') from BudgetAll"));
+
+            // Two later requests on the same line: cancelling the latest restores the one before it.
+            Run(Workflow, Approved + "(3, 7, 10, 1, 0, null, null, null, 0, null), (4, 7, 10, 1, 0, null, null, null, 0, null), (5, 7, 10, 1, 1, 4, null, null, 0, null)");
+            Run(Workflow, "insert into WF_ManpowerBudgetRequest values (3, 2026, 1, 3), (4, 2026, 1, 3)");
+            Run(Workflow, "insert into WF_ManpowerBudgetRequestDetails values (3, 1, 9), (4, 1, 7)");
+            Sync(LUPRequestTypes.Budgeting, ApproveRequestType.Request, 3);
+            Sync(LUPRequestTypes.Budgeting, ApproveRequestType.Request, 4);
+            Sync(LUPRequestTypes.Budgeting, ApproveRequestType.CancelRequest, 5);
+            Assert.Equal("1:9", Scalar<string>(Payroll, "select group_concat(PositionCode || ':' || Budget, ' ') from BudgetAll"));
         }
 
         [Fact]

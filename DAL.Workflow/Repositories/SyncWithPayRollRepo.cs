@@ -806,8 +806,9 @@ namespace DAL.Workflow.Repositories
                     }
                     else
                     {
-                        // Otherwise the budget is set back to the value held in history.
-                        var previousBudget = con.Query<int>("Select Budget from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode", budgetKey).FirstOrDefault();
+                        // Otherwise the budget is set back to the latest value held in history,
+                        // the one the cancelled request overwrote.
+                        var previousBudget = con.Query<int>("Select Budget from [BudgetHistory]  where [PYear] =@PYear and [Period]=@Period and [SectionCode]=@SectionCode and [PositionCode]=@PositionCode order by [MDT] desc", budgetKey).FirstOrDefault();
 
                         StringBuilder query2 = new StringBuilder();
                         query2.AppendLine("UPDATE [dbo].[BudgetAll] SET ");
